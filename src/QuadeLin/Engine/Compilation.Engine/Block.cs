@@ -61,6 +61,11 @@ namespace Compilation.Engine
             this.PageNumber = pageNumber;
             this.NLevel = -1;
         }
+        public Block(Int32 id, Int32 number)
+        {
+            this.Id = id;
+            this.Number = number;
+        }
         public Block(ReferenceBlock referenceBlock, Int32 number)
         {
             this.Id = referenceBlock.Id;
