@@ -350,8 +350,7 @@ namespace Compilation.Engine
         {
             var compiledConnections = new List<CompiledConnector>();
 
-            if (perspectiveBlock.Type != BlockType.Output ||
-                perspectiveBlock.InputPorts.Any(p => !p.IsProcessed))
+            if (!perspectiveBlock.IsProcessed)
             {
                 if (perspectiveBlock.InputPorts == null ||
                     perspectiveBlock.InputPorts.All(p => p.IsProcessed))
