@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DriveWorksEZ.Base.Data;
+using DriveWorksEZ.Base.Enums;
 using Xunit;
 using static Compilation.Engine.Tests.TestLibrary;
 
@@ -8,6 +9,57 @@ namespace Compilation.Engine.Tests
 {
     public class CompileTests
     {
+        [Theory]
+        [InlineData(2, 40, CompilationErrorType.CountOverLimit)]
+        [InlineData(10, 5, CompilationErrorType.PortsUndone)]
+        public void AProgramOverTheLimitsIsRefused(int maxConnections, int parameterCount, CompilationErrorType expected)
+        {
+            var result = InitializedEngine(parameterCount).CompileConnections(new List<BlockGroup> { Page() }, maxConnections, 1);
+
+            Assert.Equal(expected, result.ErrorType);
+        }
+
+        [Fact]
+        public void ABlockTypeNeededTwiceAtOnceGoesThroughTheTemporaryRegister()
+        {
+            var page = ThreeAdds();
+
+            var result = InitializedEngine().CompileConnections(new List<BlockGroup> { page }, 20, 1);
+
+            // The first Add's output is written to the register in place of the last Add's input 1, and read back just before the last Add fires.
+            Assert.Equal(
+                new[] { 0x11, 0x31, 0x21, 0x32, 0x33, Temporary.WriteValue, 0x11, 0x31, 0x21, 0x32, 0x33, 0x32, Temporary.ReadValue, 0x31, 0x33, 0x41 },
+                result.CompiledConnectors.Select(c => c.RegisterValue));
+            Assert.Equal(Enumerable.Range(1, 16), result.CompiledConnectors.Select(c => c.ConnectionNumber));
+            Assert.Equal(page.Links[4], Assert.Single(result.TemporaryRegisterConnections).BlockLink);
+        }
+
+        [Fact]
+        public void ABlockTypeNeededTwiceAtOnceFailsWithoutATemporaryRegister()
+        {
+            var result = InitializedEngine(40, Subroutine).CompileConnections(new List<BlockGroup> { ThreeAdds() }, 20, 1);
+
+            Assert.Equal(CompilationErrorType.DuplicateChainFailure, result.ErrorType);
+        }
+
+        [Fact]
+        public void SubroutinesAreCompiledBeforeThePages()
+        {
+            var result = InitializedEngine().CompileConnections(new List<BlockGroup> { Page(), SubroutineGroup() }, 20, 1);
+
+            Assert.Equal(new[] { 0xA1, 0x31, 0x11, 0x32, 0x33, 0xA2, 0x11, 0x31 }, result.CompiledConnectors.Take(8).Select(c => c.RegisterValue));
+        }
+
+        [Fact]
+        public void TheFingerprintCoversTheScanTime()
+        {
+            var engine = InitializedEngine();
+
+            Assert.NotEqual(
+                engine.CompileConnections(new List<BlockGroup> { Page() }, 10, 1).Fingerprint,
+                engine.CompileConnections(new List<BlockGroup> { Page() }, 10, 2).Fingerprint);
+        }
+
         [Fact]
         public void AnOutputReachingABlockByTwoPathsFiresThatBlockOnce()
         {
@@ -29,6 +81,22 @@ namespace Compilation.Engine.Tests
             Assert.Equal(10, result.CompiledConnectors.Count);
             Assert.Single(result.CompiledConnections, c => c.SourceOutput.RegisterValue == 0x53 && c.TargetInput.RegisterValue == 0x41);
             Assert.Single(engine.Decompile(ReadBack(result.CompiledConnectors), new List<SubroutinePortInfo>()).Groups);
+        }
+    
+        /// <summary>
+        /// Two Adds in parallel, each on its own inputs, feeding a third Add, which feeds the output.
+        /// </summary>
+        private static BlockGroup ThreeAdds()
+        {
+            var first = Page(1, 1);
+            var second = Page(1, 5);
+            var last = Place(Op, 9);
+            var output = Place(Out, 10);
+            return new BlockGroup
+            {
+                Blocks = { first.Blocks[0], first.Blocks[1], first.Blocks[2], second.Blocks[0], second.Blocks[1], second.Blocks[2], last, output },
+                Links = { first.Links[0], first.Links[1], second.Links[0], second.Links[1], Wire((BlockModel)first.Blocks[2], last, 1), Wire((BlockModel)second.Blocks[2], last, 2), Wire(last, output, 1) }
+            };
         }
     }
 }

@@ -19,6 +19,10 @@ namespace Compilation.Engine.Tests
         public static readonly BlockModel Out = LibraryBlock(4, "Out", Input(1, 0x41));
         public static readonly BlockModel Mul = LibraryBlock(5, "Mul", Input(1, 0x51), Input(2, 0x52), Output(3, 0x53));
 
+        // A subroutine's own input and output blocks: their ports carry the SubroutineManual register values, and they are not in the library.
+        public static readonly BlockModel SubroutineIn = LibraryBlock(6, "Subroutine In", Output(1, 0xA1));
+        public static readonly BlockModel SubroutineOut = LibraryBlock(7, "Subroutine Out", Input(1, 0xA2));
+
         public static readonly SpecialConnectionModel Temporary = new SpecialConnectionModel { Id = 1, Type = SpecialConnectionType.TemporaryManual, ReadValue = 0x91, WriteValue = 0x92 };
         public static readonly SpecialConnectionModel Subroutine = new SpecialConnectionModel { Id = 2, Type = SpecialConnectionType.SubroutineManual, ReadValue = 0xA1, WriteValue = 0xA2 };
 
@@ -51,6 +55,23 @@ namespace Compilation.Engine.Tests
                 PageNumber = pageNumber,
                 Blocks = { in1, in2, op, output },
                 Links = { Wire(in1, op, 1), Wire(in2, op, 2), Wire(op, output, 1) }
+            };
+        }
+
+        /// <summary>
+        /// subroutine in -> op.in1, in1 -> op.in2, op -> subroutine out.
+        /// </summary>
+        public static BlockGroup SubroutineGroup()
+        {
+            var input = Place(SubroutineIn, 1);
+            var in1 = Place(In1, 2);
+            var op = Place(Op, 3);
+            var output = Place(SubroutineOut, 4);
+            return new BlockGroup
+            {
+                IsSubroutine = true,
+                Blocks = { input, in1, op, output },
+                Links = { Wire(input, op, 1), Wire(in1, op, 2), Wire(op, output, 1) }
             };
         }
 

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using DriveWorksEZ.Base.Data;
+using DriveWorksEZ.Base.Enums;
+using Xunit;
+using static Compilation.Engine.Tests.TestLibrary;
+
+namespace Compilation.Engine.Tests
+{
+    public class DecompileTests
+    {
+        [Fact]
+        public void ASubroutineGroupComesBackFirst()
+        {
+            var engine = InitializedEngine();
+            var connectors = ReadBack(engine.CompileConnections(new List<BlockGroup> { SubroutineGroup(), Page() }, 20, 1).CompiledConnectors);
+            var subroutine = new SubroutinePortInfo { Id = SubroutineIn.Id, ExternalOutputPort = SubroutineIn.Ports.Single(), InternalOutputPort = SubroutineOut.Ports.Single() };
+
+            // The page's connectors are handed in before the subroutine's.
+            var program = engine.Decompile(connectors.Skip(6).Concat(connectors.Take(6)).ToList(), new List<SubroutinePortInfo> { subroutine });
+
+            Assert.Empty(program.Errors);
+            Assert.Equal(new[] { true, false }, program.Groups.Select(g => g.IsSubroutineGroup));
+            Assert.Contains(program.Groups[0].Blocks, b => b.Id == SubroutineIn.Id);
+            Assert.Equal(3, program.Groups[0].Links.Count);
+        }
+
+        [Fact]
+        public void SmallPagesAreCombinedIntoNumberedSubGroups()
+        {
+            var engine = InitializedEngine();
+            var compiled = engine.CompileConnections(new List<BlockGroup> { Page(1, 1), Page(2, 5) }, 20, 1);
+
+            var group = Assert.Single(engine.Decompile(ReadBack(compiled.CompiledConnectors), new List<SubroutinePortInfo>()).Groups);
+
+            Assert.Equal(8, group.Blocks.Count);
+            Assert.Equal(6, group.Links.Count);
+            Assert.Equal(new[] { 1, 2 }, group.UploadedSubGroups.Select(s => s.Index));
+            Assert.All(group.UploadedSubGroups, s => Assert.Equal(4, s.Blocks.Count));
+        }
+
+        [Fact]
+        public void ARegisterValueThatNoBlockHasIsReported()
+        {
+            var connectors = new List<UploadedConnector> { new UploadedConnector("P1", 1, 0x11), new UploadedConnector("P2", 2, 0x77) };
+
+            var error = Assert.Single(InitializedEngine().Decompile(connectors, new List<SubroutinePortInfo>()).Errors);
+
+            Assert.Equal(CompilationErrorType.Other, error.Type);
+        }
+    }
+}
