@@ -40,6 +40,18 @@ namespace Compilation.Engine.Tests
         }
 
         [Fact]
+        public void ATemporaryRegisterComesBackAsTheLinkItStoodFor()
+        {
+            var engine = InitializedEngine();
+            var compiled = engine.CompileConnections(new List<BlockGroup> { ThreeAdds() }, 20, 1);
+
+            var group = Assert.Single(engine.Decompile(ReadBack(compiled.CompiledConnectors), new List<SubroutinePortInfo>()).Groups);
+
+            Assert.Equal(new[] { 1, 1, 2, 2, 3, 3, 3, 4 }, group.Blocks.Select(b => b.Id).OrderBy(id => id));
+            Assert.Equal(7, group.Links.Count);
+        }
+
+        [Fact]
         public void ARegisterValueThatNoBlockHasIsReported()
         {
             var connectors = new List<UploadedConnector> { new UploadedConnector("P1", 1, 0x11), new UploadedConnector("P2", 2, 0x77) };

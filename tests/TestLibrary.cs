@@ -75,6 +75,22 @@ namespace Compilation.Engine.Tests
             };
         }
 
+        /// <summary>
+        /// Two Adds in parallel, each on its own inputs, feeding a third Add, which feeds the output.
+        /// </summary>
+        public static BlockGroup ThreeAdds()
+        {
+            var first = Page(1, 1);
+            var second = Page(1, 5);
+            var last = Place(Op, 9);
+            var output = Place(Out, 10);
+            return new BlockGroup
+            {
+                Blocks = { first.Blocks[0], first.Blocks[1], first.Blocks[2], second.Blocks[0], second.Blocks[1], second.Blocks[2], last, output },
+                Links = { first.Links[0], first.Links[1], second.Links[0], second.Links[1], Wire((BlockModel)first.Blocks[2], last, 1), Wire((BlockModel)second.Blocks[2], last, 2), Wire(last, output, 1) }
+            };
+        }
+
         public static List<UploadedConnector> ReadBack(IEnumerable<CompiledConnector> connectors) =>
             connectors.Select(c => new UploadedConnector(c.ParameterId, c.ConnectionNumber, c.RegisterValue)).ToList();
 
