@@ -149,18 +149,16 @@ namespace DriveWorksEZ.Base.Data
     }
 
     /// <summary>
-    /// A connection parameter's value as read back from the drive.
+    /// A connection parameter's value as read back from the drive; the parameter id is not kept.
     /// </summary>
     public class UploadedConnector
     {
         public UploadedConnector(string parameterId, int connectionNumber, int value)
         {
-            ParameterId = parameterId;
             ConnectionNumber = connectionNumber;
             Value = value;
         }
 
-        public string ParameterId { get; }
         public int ConnectionNumber { get; }
         public int Value { get; }
     }
@@ -204,19 +202,17 @@ namespace DriveWorksEZ.Base.Data
     }
 
     /// <summary>
-    /// One of the groups that were combined into a decompiled group, numbered from 1.
+    /// One of the groups that were combined into a decompiled group, numbered from 1; its links are not kept.
     /// </summary>
     public class UploadedSubGroup
     {
         public UploadedSubGroup(IEnumerable<IBaseBlock> blocks, IEnumerable<IBlockLinkInfo> links, int index)
         {
             Blocks = blocks.ToList();
-            Links = links.ToList();
             Index = index;
         }
 
         public List<IBaseBlock> Blocks { get; }
-        public List<IBlockLinkInfo> Links { get; }
         public int Index { get; }
     }
 
