@@ -40,6 +40,20 @@ namespace Compilation.Engine.Tests
         }
 
         [Fact]
+        public void APageThatNoLongerFitsStartsANewGroupAtSubGroupOne()
+        {
+            var engine = InitializedEngine();
+            var pages = Enumerable.Range(1, 6).Select(i => Page(i, 4 * i - 3)).ToList();
+            var compiled = engine.CompileConnections(pages, 20, 1);
+
+            var groups = engine.Decompile(ReadBack(compiled.CompiledConnectors), new List<SubroutinePortInfo>()).Groups;
+
+            Assert.Equal(new[] { 20, 4 }, groups.Select(g => g.Blocks.Count));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, groups[0].UploadedSubGroups.Select(s => s.Index));
+            Assert.Equal(new[] { 1 }, groups[1].UploadedSubGroups.Select(s => s.Index));
+        }
+
+        [Fact]
         public void ATemporaryRegisterComesBackAsTheLinkItStoodFor()
         {
             var engine = InitializedEngine();

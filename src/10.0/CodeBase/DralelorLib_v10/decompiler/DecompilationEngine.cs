@@ -418,6 +418,7 @@ namespace Compilation.Engine
 				{
 					// Can't combine, add temp group to combinedBlockGroups, and make the new group the temp group. If it also has more than 20, add to list
 					combinedBlockGroups.Add(tempGroup);
+					subGroupIndex = 1;
 					tempGroup = blockGroup;
 					tempGroup.UploadedSubGroups.Add(new UploadedSubGroup(blockGroup.Blocks, blockGroup.Links, subGroupIndex));
 
