@@ -235,12 +235,12 @@ namespace Compilation.Engine
 
                         if (tempPort != null)
                         {
-                            var blockLink2 = blockGroup.Links.FirstOrDefault(l => l.SourceBlock.Number == tempPort.ConnectedBlockNumber && l.TargetBlock.Number == tempPort.BlockNumber);
+                            var temporaryRegisterLink = blockGroup.Links.FirstOrDefault(l => l.SourceBlock.Number == tempPort.ConnectedBlockNumber && l.TargetBlock.Number == tempPort.BlockNumber);
 
                             tempRegisterConnections.Add(new CompiledConnection(
                                 sourceConnector,
                                 targetConnector,
-                                blockLink2));
+                                temporaryRegisterLink));
                         }
                     }
                 }
@@ -357,25 +357,24 @@ namespace Compilation.Engine
                 {
                     referenceBlocks.ClearReferencePorts(perspectiveBlock.Id);
 
-                    var thisBlock = perspectiveBlock;
                     var connectedPorts = perspectiveBlock.OutputPort.ConnectedPorts;
 
                     perspectiveBlock.OutputPort.IsProcessed = true;
 
                     foreach (var port in connectedPorts.OrderByDescending(e => e?.AssociatedBlock?.OutputPort == null))
                     {
-                        /// Only in this if statement can a connection be compiled.
+                        // Only in this if statement can a connection be compiled.
 
                         if (connectionParameterIds.Count >= currentNumberOfCompiledConnections + 2)
                         {
                             compiledConnections.Add(new CompiledConnector(
                                 ++currentNumberOfCompiledConnections,
                                 connectionParameterIds[currentNumberOfCompiledConnections - 1],
-                                thisBlock.OutputPort.Value,
-                                thisBlock.OutputPort.Description,
-                                thisBlock.OutputPort.AssociatedBlock.Id,
-                                thisBlock.OutputPort.AssociatedBlock.Number,
-                                thisBlock.OutputPort.Id));
+                                perspectiveBlock.OutputPort.Value,
+                                perspectiveBlock.OutputPort.Description,
+                                perspectiveBlock.OutputPort.AssociatedBlock.Id,
+                                perspectiveBlock.OutputPort.AssociatedBlock.Number,
+                                perspectiveBlock.OutputPort.Id));
 
                             compiledConnections.Add(new CompiledConnector(
                                 ++currentNumberOfCompiledConnections,
@@ -467,17 +466,17 @@ namespace Compilation.Engine
         }
 
         /// <summary>
-        /// Recursively looks at each block's input ports and fills the output block's input ports bottom up style with the connected blockMap.
+        /// Recursively looks at each block's input ports and fills the output block's input ports bottom up style with the connected blocks.
         /// </summary>
         /// <param name="perspectiveBlock">
-        /// The current input block to find blockMap on.
+        /// The current input block to find blocks on.
         /// </param>
         /// <param name="nLevel">
-        /// How many blockMap in between the perspective block and the output block.
+        /// How many blocks in between the perspective block and the output block.
         /// Used for establishing a sorted order to process blocks in.
         /// </param>
         /// <returns>
-        /// The full list of blockMap in the chain.
+        /// The full list of blocks in the chain.
         /// </returns>
         private List<Block> BuildBlockChain(Block perspectiveBlock, int nLevel = 0)
         {

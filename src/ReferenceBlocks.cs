@@ -78,8 +78,7 @@ namespace Compilation.Engine
 
                 if (port != null && port.InUse)
                 {
-                    var blocknumber = port.InUseBlockNumber;
-                    return blocknumber;
+                    return port.InUseBlockNumber;
                 }
             }
 
