@@ -83,8 +83,7 @@ namespace Compilation.Engine
 					var nextConnection = UploadedProgram.Connections.ElementAtOrDefault(index + 1);
 					if (connection.TargetInput.Value == 159)
 					{
-						var tempTargetReferencePort = referenceBlocks.GetReferencePort(nextConnection.SourceOutput.Value);
-						referenceTargetPort = tempTargetReferencePort.AssociatedBlock.InputPorts[0];
+						referenceTargetPort = referenceBlocks.GetReferencePort(nextConnection.SourceOutput.Value).AssociatedBlock.InputPorts[0];
 					}
 
 					Block sourceBlock = null;
@@ -298,10 +297,10 @@ namespace Compilation.Engine
 		private Block GetSourceBlockFromTempRegisters(UploadedConnector sourceOutput)
 		{
 			Block sourceBlock = null;
-			var targetSubroutineRegister = subRoutineRegisters.FirstOrDefault(register => register.ReadValue == sourceOutput.Value);
-			var targetTemporaryRegister = temporaryRegisters.FirstOrDefault(register => register.ReadValue == sourceOutput.Value);
+			var sourceSubroutineRegister = subRoutineRegisters.FirstOrDefault(register => register.ReadValue == sourceOutput.Value);
+			var sourceTemporaryRegister = temporaryRegisters.FirstOrDefault(register => register.ReadValue == sourceOutput.Value);
 
-			if (targetSubroutineRegister != null)
+			if (sourceSubroutineRegister != null)
 			{
 				// Source block turned to input corresponding to the subroutine port
 
@@ -311,11 +310,11 @@ namespace Compilation.Engine
 
 				sourceBlock.OutputPort = sourcePort;
 			}
-			else if (targetTemporaryRegister != null)
+			else if (sourceTemporaryRegister != null)
 			{
 				// Source block turned to a temporary output
 
-				sourceBlock = DecompilationData.TemporaryBlockGroupRegisters.FirstOrDefault(t => t.OutputPort.Value == targetTemporaryRegister.ReadValue);
+				sourceBlock = DecompilationData.TemporaryBlockGroupRegisters.FirstOrDefault(t => t.OutputPort.Value == sourceTemporaryRegister.ReadValue);
 				var sourcePort = new Port(0, PortType.Input, sourceOutput.ConnectionNumber, sourceOutput.Value, null, sourceBlock);
 				if (sourceBlock != null)
 				{
@@ -367,8 +366,8 @@ namespace Compilation.Engine
 				targetBlock = new Block(0, targetInput.ConnectionNumber);
 				var targetPort = new Port(0, PortType.Input, targetInput.ConnectionNumber, targetTemporaryRegister.WriteValue, null, targetBlock);
 				targetBlock.InputPorts = new List<Port> { targetPort };
-				var targetInputPort = new Port(0, PortType.Input, 0, targetTemporaryRegister.ReadValue, null, targetBlock);
-				targetBlock.OutputPort = targetInputPort;
+				var targetOutputPort = new Port(0, PortType.Input, 0, targetTemporaryRegister.ReadValue, null, targetBlock);
+				targetBlock.OutputPort = targetOutputPort;
 				DecompilationData.TemporaryBlockGroupRegisters.Add(targetBlock);
 			}
 
